@@ -24,9 +24,15 @@ namespace Welvanix.DisplayLink.Video.Tests
 
         public void Dispose()
         {
-            running.ForEach(matrox => matrox.Shutdown());
+            ShutdownRunning();
             Environment.SetEnvironmentVariable("MIL_SYSTEM", null);
             Environment.SetEnvironmentVariable("MIL_DIRECTX", null);
+        }
+
+        private void ShutdownRunning()
+        {
+            running.ForEach(matrox => matrox.Shutdown());
+            running.Clear();
         }
 
         private IMatrox Start(int channel)
@@ -115,8 +121,7 @@ namespace Welvanix.DisplayLink.Video.Tests
             Assert.True(first.LiveVidInputPresent(0));
             Start(2);
             ThirdThrows();
-            running.ForEach(matrox => matrox.Shutdown());
-            running.Clear();
+            ShutdownRunning();
             Start(0);
             AssertWindowsShow(0x40);
         }
