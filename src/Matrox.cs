@@ -192,10 +192,17 @@ namespace Welvanix.DisplayLink.Video.Matrox32
 
                     catch (MILException)
                     {
-                        var universalSystem = MIL.M_NULL;
-                        MIL.MsysAlloc("M_SYSTEM_ORION_HD", MIL.M_DEFAULT, MIL.M_DEFAULT, ref universalSystem);
-                        isInstalled = true;
-                        MIL.MsysFree(universalSystem);
+                        try
+                        {
+                            var universalSystem = MIL.M_NULL;
+                            MIL.MsysAlloc("M_SYSTEM_ORION_HD", MIL.M_DEFAULT, MIL.M_DEFAULT, ref universalSystem);
+                            isInstalled = true;
+                            MIL.MsysFree(universalSystem);
+                        }
+                        catch (MILException)
+                        {
+                            // Neither board is installed.
+                        }
                     }
                 }
                 finally
@@ -245,12 +252,14 @@ namespace Welvanix.DisplayLink.Video.Matrox32
                 MIL.MdispFree(MilDisplayPreview);
             if (MilDisplayOutput != MIL.M_NULL)
                 MIL.MdispFree(MilDisplayOutput);
+            MilDeinterlaceContext = MilResizeBuf = MilDisplayImage = MilDisplayPreview = MilDisplayOutput = MIL.M_NULL;
 
             for (var i = 0; i < NUM_GRAB_IMAGES; i++)
             {
                 if (MilGrabImages[i] != MIL.M_NULL)
                 {
                     MIL.MbufFree(MilGrabImages[i]);
+                    MilGrabImages[i] = MIL.M_NULL;
                 }
             }
 
@@ -264,6 +273,11 @@ namespace Welvanix.DisplayLink.Video.Matrox32
                 else
                     MilDigitizerSecond = MIL.M_NULL;
             }
+
+            // The hook can no longer run, so its data is unpinned; a later start allocates all again.
+            if (hUserData.IsAllocated)
+                hUserData.Free();
+            matroxInitialized = false;
 
             if (MilDigitizerFirst == MIL.M_NULL && MilDigitizerSecond == MIL.M_NULL)
             {
@@ -282,8 +296,9 @@ namespace Welvanix.DisplayLink.Video.Matrox32
         }
 
         /// <summary>
-        /// First call on an instance allocates everything; later calls only rebind windows, set the
-        /// channel and restart grabbing. Both windows show the same display image.
+        /// First call on an instance, and the first after its Shutdown, allocates everything; later
+        /// calls only rebind windows, set the channel and restart grabbing. Both windows show the
+        /// same display image.
         /// </summary>
         public void StartLiveVideo(int channelNumber, int width, int height,IntPtr outputHandle, IntPtr previewHandle)
         {

@@ -51,10 +51,12 @@ namespace Welvanix.DisplayLink.Video.Tests
         }
 
         [Fact]
-        public void InstalledWithMorphisOrOrionHdButNotBelowDirectXTen()
+        public void InstalledOnlyWithMorphisOrOrionHdAndDirectXTen()
         {
             IMatrox matrox = new Matrox();
             Assert.True(matrox.IsMatroxInstalled());
+            Environment.SetEnvironmentVariable("MIL_SYSTEM", "M_SYSTEM_NONE");
+            Assert.False(matrox.IsMatroxInstalled());
             Environment.SetEnvironmentVariable("MIL_SYSTEM", "M_SYSTEM_ORION_HD");
             Assert.True(matrox.IsMatroxInstalled());
             Environment.SetEnvironmentVariable("MIL_DIRECTX", "9");
