@@ -113,11 +113,11 @@ namespace Welvanix.DisplayLink.Video.Matrox32
 
                 MIL_INT digIsGrabbing = 0;
                 MIL.MdigInquire(MilDigitizer, MIL.M_GRAB_IN_PROGRESS, ref digIsGrabbing);
-                var wasGrabing = digIsGrabbing == MIL.M_TRUE;
+                var wasGrabbing = digIsGrabbing == MIL.M_TRUE;
 
                 // The channel is switched only while the grab is stopped, then grabbing resumes
                 // with the same hook and buffers.
-                if (wasGrabing)
+                if (wasGrabbing)
                 {
                     Console.WriteLine("Changing to channel {0}", channel);
                     MIL.MdigProcess(MilDigitizer, MilGrabImages, NUM_GRAB_IMAGES,
@@ -126,7 +126,7 @@ namespace Welvanix.DisplayLink.Video.Matrox32
 
                 MIL.MdigControl(MilDigitizer, MIL.M_CHANNEL, liveVidInputSrc);
 
-                if (wasGrabing)
+                if (wasGrabbing)
                 {
                     //Clear buffers
                     MIL.MbufClear(MilDisplayImage, 0.0);
