@@ -79,7 +79,7 @@ namespace Welvanix.DisplayLink.Video.Matrox32
         /// Pins UserHookData for the callback. It is allocated once per initialization and passed
         /// as the hook user pointer.
         /// </summary>
-        private System.Runtime.InteropServices.GCHandle hUserData;
+        private GCHandle hUserData;
 #pragma warning restore CA2213
         private bool matroxInitialized;
         /// <summary>
@@ -408,7 +408,7 @@ namespace Welvanix.DisplayLink.Video.Matrox32
                 UserHookData.MilImageDisp = MilDisplayImage;
                 UserHookData.MilImageResize = MilResizeBuf;
                 UserHookData.MilDeinterlaceContext = MilDeinterlaceContext;
-                hUserData = System.Runtime.InteropServices.GCHandle.Alloc(UserHookData);
+                hUserData = GCHandle.Alloc(UserHookData);
 
                 // Assigned before the first MdigProcess start so the same delegate instance is
                 // used for start and stop.
