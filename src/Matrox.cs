@@ -222,18 +222,14 @@ namespace Welvanix.DisplayLink.Video.Matrox32
         /// </summary>
         public bool LiveVidInputPresent(int channel)
         {
-            var anyInput = false;
-
             liveVidInputSrc = inputSources[channel];
 
             MIL.MdigControl(MilDigitizer, MIL.M_CHANNEL, liveVidInputSrc);
 
 
-            var presentStatus = (MIL_INT)MIL.M_NULL;
+            MIL_INT presentStatus = 0;
             MIL.MdigInquire(MilDigitizer, MIL.M_SOURCE_PRESENT_STATUS, ref presentStatus);
-            anyInput = (presentStatus == MIL.M_TRUE);
-
-            return anyInput;
+            return presentStatus == MIL.M_TRUE;
         }
 
         /// <summary>
@@ -350,9 +346,6 @@ namespace Welvanix.DisplayLink.Video.Matrox32
                 CaptureSizeX -= (MIL_INT)(2 * sourceXoffset);
                 CaptureSizeY -= (MIL_INT)(2 * sourceYoffset);
 
-                var displayWidth = width;
-                var displayHeight = height;
-
                 for (var i = 0; i < NUM_GRAB_IMAGES; i++)
                 {
                     MIL.MbufAllocColor(MilSystem,
@@ -370,8 +363,8 @@ namespace Welvanix.DisplayLink.Video.Matrox32
                 //allocate the display image
                 MIL.MbufAllocColor(MilSystem,
                     SourceBand,
-                    displayWidth,
-                    displayHeight,
+                    width,
+                    height,
                     8 + MIL.M_UNSIGNED,
                     MIL.M_IMAGE + MIL.M_PROC + MIL.M_GRAB + MIL.M_DISP,
                     ref MilDisplayImage);
@@ -431,9 +424,8 @@ namespace Welvanix.DisplayLink.Video.Matrox32
         private static MIL_INT LiveVidProcFunc(MIL_INT HookType, MIL_ID HookId, IntPtr HookDataPtr)
         {
             MIL_ID ModifiedBufferId = MIL.M_NULL;
-            var userStruct = IntPtr.Zero;
 
-            if (!userStruct.Equals(HookDataPtr))
+            if (HookDataPtr != IntPtr.Zero)
             {
                 //retrieve the MIL_ID of the grabbed buffer
                 GCHandle hUserData = (GCHandle)HookDataPtr;
